@@ -16,6 +16,8 @@ using System.Text;
 using HarmonyLib;
 using UnityEngine;
 
+[assembly: MelonLoader.MelonInfo(typeof(GrumpTips.GrumpTipsMod), "GrumpTips", "1.0.0", "GrumpTips")]
+
 namespace GrumpTips
 {
     /// <summary>
