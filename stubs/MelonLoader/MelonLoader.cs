@@ -13,11 +13,11 @@ namespace MelonLoader
     public class MelonInfoAttribute : Attribute
     {
         public readonly Type SystemType;
-        public readonly string Name, Version, Author;
+        public readonly string Name, Version;
 
         public MelonInfoAttribute(Type type, string name, string version, string author)
         {
-            SystemType = type; Name = name; Version = version; Author = author;
+            SystemType = type; Name = name; Version = version;
         }
     }
 
