@@ -184,7 +184,7 @@ namespace UnityEngine
             {
                 Canvas root = this;
                 for (Transform t = transform.parent; t != null; t = t.parent)
-                    if (t.GetComponent<Canvas>() != null) root = t.GetComponent<Canvas>();
+                    root = t.GetComponent<Canvas>() ?? root;
                 return root;
             }
         }
