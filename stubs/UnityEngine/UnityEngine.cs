@@ -66,14 +66,17 @@ namespace UnityEngine
         {
             var c = new T { gameObject = this };
             var t = c as Transform;
-            if (t != null && transform != null)
+            if (t != null)
             {
                 // A RectTransform takes the plain Transform's place, under the same parent.
-                t.SetParent(transform.parent, false);
-                transform.SetParent(null, false);
-                components.Remove(transform);
+                if (transform != null)
+                {
+                    t.SetParent(transform.parent, false);
+                    transform.SetParent(null, false);
+                    components.Remove(transform);
+                }
+                transform = t;
             }
-            if (t != null) transform = t;
             components.Add(c);
             return c;
         }
