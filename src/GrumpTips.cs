@@ -226,7 +226,7 @@ namespace GrumpTips
                     // The invariant culture makes "0.8" parse the same in any locale; a value that
                     // won't parse leaves HeadScale as it was.
                     if (float.TryParse(val, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out s))
-                        HeadScale = Mathf01(s);
+                        HeadScale = ClampHeadScale(s);
                 }
                 else if (val == "dan" || val == "arin" || val == "random")
                 {
@@ -241,7 +241,7 @@ namespace GrumpTips
         /// <summary>
         /// Clamps to the range 0.2 to 1.5, so 3 becomes 1.5 and 0.1 becomes 0.2.
         /// </summary>
-        private static float Mathf01(float f) { return f < 0.2f ? 0.2f : (f > 1.5f ? 1.5f : f); }
+        private static float ClampHeadScale(float f) { return f < 0.2f ? 0.2f : (f > 1.5f ? 1.5f : f); }
 
         /// <summary>
         /// Each quote is shown once per pass through a shuffled deck before any quote repeats;
