@@ -275,16 +275,16 @@ namespace GrumpTips
         // ---- heads -----------------------------------------------------------------
 
         private static Texture2D dan, arin;
-        private static bool spritesTried;
+        private static bool headsTried;
 
         /// <summary>
         /// Loads both heads lazily on first use; the flag is set before loading, so a head that
         /// fails to load is not tried again.
         /// </summary>
-        private static void EnsureSprites()
+        private static void EnsureHeads()
         {
-            if (spritesTried) return;
-            spritesTried = true;
+            if (headsTried) return;
+            headsTried = true;
             dan = LoadHead("dan");
             arin = LoadHead("arin");
             MelonLoader.MelonLogger.Msg("GrumpTips: heads ready - dan " + (dan != null ? "ok" : "MISSING") + ", arin " + (arin != null ? "ok" : "MISSING") + ".");
@@ -409,7 +409,7 @@ namespace GrumpTips
         /// </summary>
         internal static Texture2D Head(string who)
         {
-            EnsureSprites();
+            EnsureHeads();
             if (who == "random" || who == null) who = Rng.Next(2) == 0 ? "dan" : "arin";
             Texture2D chosen = who == "dan" ? dan : arin;
             if (chosen == null) chosen = who == "dan" ? arin : dan;

@@ -53,7 +53,7 @@ namespace GrumpTips.Tests
             return log.ToString();
         }
 
-        protected static void ForgetHeads() { Traverse.Create(typeof(GrumpTipsMod)).Field("spritesTried").SetValue(false); }
+        protected static void ForgetHeads() { Traverse.Create(typeof(GrumpTipsMod)).Field("headsTried").SetValue(false); }
 
         public void Dispose()
         {
