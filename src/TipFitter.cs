@@ -388,27 +388,27 @@ namespace GrumpTips
             // The margin is 1.5% of the shorter screen side, for example 16.2 px at 1080.
             float m = Math.Min(Screen.width, Screen.height) * 0.015f;
             // A panel lying entirely off screen is only checked for its size.
-            bool original = maxX < 0f || minX > Screen.width ||
-                            maxY < 0f || minY > Screen.height;
-            if (original)
+            bool offScreen = maxX < 0f || minX > Screen.width ||
+                             maxY < 0f || minY > Screen.height;
+            if (offScreen)
                 return maxX - minX <= Screen.width - 2f * m &&
                        maxY - minY <= Screen.height - 2f * m;
 
-            float lo = m, hi = Screen.width - m;
-            float lox = m, hix = Screen.height - m;
+            float loX = m, hiX = Screen.width - m;
+            float loY = m, hiY = Screen.height - m;
             if (haveAllow)
             {
                 // The allowed region is the union of the margin box and the recorded box clamped
                 // to the screen. Example: a panel recorded at x 5 to 1915 on a 1920 px screen
-                // gives lo 5 and hi 1915.
-                lo = Math.Min(lo, Math.Max(0f, allowMinX));
-                hi = Math.Max(hi, Math.Min(Screen.width, allowMaxX));
-                lox = Math.Min(lox, Math.Max(0f, allowMinY));
-                hix = Math.Max(hix, Math.Min(Screen.height, allowMaxY));
+                // gives loX 5 and hiX 1915.
+                loX = Math.Min(loX, Math.Max(0f, allowMinX));
+                hiX = Math.Max(hiX, Math.Min(Screen.width, allowMaxX));
+                loY = Math.Min(loY, Math.Max(0f, allowMinY));
+                hiY = Math.Max(hiY, Math.Min(Screen.height, allowMaxY));
             }
             // A half-pixel tolerance absorbs rounding in the projected corners.
-            return minX >= lo - 0.5f && maxX <= hi + 0.5f
-                && minY >= lox - 0.5f && maxY <= hix + 0.5f;
+            return minX >= loX - 0.5f && maxX <= hiX + 0.5f
+                && minY >= loY - 0.5f && maxY <= hiY + 0.5f;
         }
     }
 }
