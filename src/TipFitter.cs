@@ -8,7 +8,6 @@
  * use tolerates a member that is absent.
  */
 using System;
-using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using TMPro;
@@ -116,8 +115,7 @@ namespace GrumpTips
                 tmp.enableAutoSizing = false;
                 tmp.fontSize = baseSize;
 
-                Vector2 ideal = tmp.GetPreferredValues(Reference);
-                lineWidth = ideal.x;
+                lineWidth = tmp.GetPreferredValues(Reference).x;
                 // Keep the measuring line inside the screen horizontally, too.
                 float ppu = PixelsPerUnit();
                 // Example: on a 1920 px screen with ppu 3, a 600-unit line spans 1800 px, which
@@ -176,10 +174,9 @@ namespace GrumpTips
             int now = LineCount();
             if (textRT != null && now > lines)
             {
-                var r = textRT.rect;
                 // Example: a 400-unit box against a lineWidth of 512 gives 388. The narrowed width
                 // is kept for later shrinks.
-                if (r.width > 20f && textRT.rect.width < lineWidth)
+                if (textRT.rect.width > 20f && textRT.rect.width < lineWidth)
                 {
                     lineWidth = textRT.rect.width * 0.97f;
                     tmp.text = Wrap(quote, lineWidth, out lines);
@@ -303,8 +300,7 @@ namespace GrumpTips
             var cam = Cam();
             Vector2 left = RectTransformUtility.WorldToScreenPoint(cam, corners[0]);
             Vector2 right = RectTransformUtility.WorldToScreenPoint(cam, corners[3]);
-            float px = Math.Abs(right.x - left.x);
-            return px / unitWidth;
+            return Math.Abs(right.x - left.x) / unitWidth;
         }
 
         // Bounds of the region the fit allows the panel to occupy: the panel's
