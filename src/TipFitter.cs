@@ -174,11 +174,12 @@ namespace GrumpTips
             int now = LineCount();
             if (textRT != null && now > lines)
             {
+                var r = textRT.rect;
                 // Example: a 400-unit box against a lineWidth of 512 gives 388. The narrowed width
                 // is kept for later shrinks.
-                if (textRT.rect.width > 20f && textRT.rect.width < lineWidth)
+                if (r.width > 20f && r.width < lineWidth)
                 {
-                    lineWidth = textRT.rect.width * 0.97f;
+                    lineWidth = r.width * 0.97f;
                     tmp.text = Wrap(quote, lineWidth, out lines);
                     Rebuild();
                 }
